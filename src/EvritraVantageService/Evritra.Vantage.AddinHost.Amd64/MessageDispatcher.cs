@@ -21,6 +21,7 @@ namespace Evritra.Vantage.AddinHost
         public static bool HandleRequest(string requestbody, out string response, uint clientPid)
         {
             ActivateEvent.Wait();
+            Evritra.VantageService.Utilities.IdleTimer.Reset();
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             var req = Request.FromJson(requestbody);
             Response resp;
