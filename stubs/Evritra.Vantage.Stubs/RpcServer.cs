@@ -10,7 +10,6 @@ namespace Evritra.Vantage.RpcServer
 {
     using System;
     using System.IO;
-    using System.Linq;
     using System.Net;
     using System.Net.Sockets;
     using System.Runtime.InteropServices;
