@@ -79,8 +79,10 @@ namespace Evritra.Vantage.AddinHost.Tests
         public void RefusesAnUntrustedParent()
         {
             var output = this.Run(this.Args("untrusted"), false, "{\"Id\":\"u1\",\"Payload\":\"100\"}");
-            Assert.Equal("host ready", output[0]);
-            Assert.StartsWith("error: ", output[1]);
+
+            // The host ends itself at once, so the stand-in may not get to print "host ready" or to send the request.
+            Assert.All(output, line => Assert.Matches("^(host ready|error: .*|host ended, exit code 137)$", line));
+            Assert.Equal("host ended, exit code 137", output.Last());
             Assert.Contains("Parent process is not trusted, AddinHost will exit right now.", this.Log());
         }
 

@@ -104,6 +104,7 @@ namespace Evritra.Vantage.AddinHost
                         {
                             LogUtil.Logger.Trace("Parent process is not trusted, AddinHost will exit right now.");
                             ipcwaitHandle?.Set();
+                            Process.GetCurrentProcess().Kill();
                             return;
                         }
 
