@@ -97,11 +97,11 @@ namespace Evritra.Vantage.AddinHost
             }
         }
 
-        private static void SendProgressResponse(Response responseStr, EventWaitHandle cancelEvent)
+        private static void SendProgressResponse(Response response, EventWaitHandle cancelEvent)
         {
             try
             {
-                if (RpcServer.ReportProgress(responseStr.ToJson()) == 499)
+                if (RpcServer.ReportProgress(response.ToJson()) == 499)
                 {
                     cancelEvent.Set();
                 }
