@@ -10,7 +10,7 @@ namespace Evritra.Vantage.AddinHost.Tests
     using Evritra.VantageService.Utilities.CryptographyUtil;
     using Xunit;
 
-    public class RuleTests
+    public class UtilitiesTests
     {
         [Fact]
         public void QueueHandsOnItemsAtOnceAndTimesOutWithoutThem()

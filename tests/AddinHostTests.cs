@@ -10,14 +10,14 @@ namespace Evritra.Vantage.AddinHost.Tests
     using Newtonsoft.Json.Linq;
     using Xunit;
 
-    // The jobs of DESIGN.md, run as the service runs the host: through the stand-in service and the host's real Main.
-    public class JobTests
+    // The host run as the service runs it: through the stand-in service and the host's real Main.
+    public class AddinHostTests
     {
         private static readonly string BinFolder = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         private readonly string _addinPath;
 
-        public JobTests()
+        public AddinHostTests()
         {
             // The addin stands in a folder of its own, as an installed one does.
             this._addinPath = Path.Combine(Directory.CreateDirectory(Path.Combine(this._folder, "addin")).FullName, "Evritra.Vantage.SampleAddin.dll");
